@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[CreateAssetMenu(menuName = "Character/Info Dictionary")]
+public class CharacterInfoDictionary : ScriptableObject
+{
+    public GameObject[] playerObjects;
+}
