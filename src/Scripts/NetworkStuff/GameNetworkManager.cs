@@ -73,6 +73,7 @@ public class GameNetworkManager : MonoBehaviour
             Debug.Log("Disconnect Called", this);
         
         CurrentLobby?.Leave();
+        playerData.ForEach(data => Destroy(data.playerCard));
         playerData.Clear();
         buttonCanvas.alpha = 1;
         if (NetworkManager.Singleton)
@@ -139,6 +140,7 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (NetworkManager.Singleton.LogLevel == Unity.Netcode.LogLevel.Developer)
             Debug.Log("[UNET] Server Started", this);
+        SpawnPlayerRpc(NetworkManager.Singleton.LocalClientId);
     }
 
     private void OnClientConnected(ulong clientId)
@@ -147,6 +149,7 @@ public class GameNetworkManager : MonoBehaviour
         if (NetworkManager.Singleton.LogLevel == Unity.Netcode.LogLevel.Developer)
             Debug.Log($"[UNET] Client {clientId} Connected", this);
         CurrentLobby.Value.SetMemberData("clientId", clientId.ToString());
+        SpawnPlayerRpc(clientId);
     }
 
     private void OnClientDisconnected(ulong clientId)
@@ -280,6 +283,7 @@ public class GameNetworkManager : MonoBehaviour
         newData.steamName = _steamName;
         newData.steamId = _steamId;
         newData.RetrieveAvatar();
+        newData.SetClientId(ulong.Parse(clientId));
 
         int playerNumber = 0;
         foreach (PlayerNetworkData cachedData in playerData)
@@ -304,7 +308,6 @@ public class GameNetworkManager : MonoBehaviour
 
         newData.playerCardText.text = newData.steamName;
         newData.playerCardAvatar.texture = newData.steamAvatar;
-        newData.SetClientId(ulong.Parse(clientId));
         
         playerData.Add(newData);
         return newData;
