@@ -59,7 +59,11 @@ namespace Unity.Netcode
             OnClientConnectedCallback?.Invoke(clientId);
         }
 
-        public ulong ConnectClient() => nextClientId++; // stand-in only: another client reaches the same server
+        public ulong ConnectClient() // stand-in only: another client reaches the same server
+        {
+            if (IsHost) OnClientConnectedCallback?.Invoke(nextClientId);
+            return nextClientId++;
+        }
 
         public void HostLost() => OnClientDisconnectCallback?.Invoke(0); // stand-in only
 

@@ -94,9 +94,11 @@ namespace UnityEngine
 
     public class Texture : Object { }
 
+    public enum TextureFormat { RGBA32 }
+
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
         public void LoadRawTextureData(byte[] data) { }
         public void Apply() { }
     }

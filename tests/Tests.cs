@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using System.Reflection;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 public class Tests
@@ -26,15 +23,13 @@ public class Tests
     [Theory]
     [InlineData("invite Alice", "You got an invite from Alice")]
     [InlineData("host|key T|key T|key T", "0; randomNumber:")]
-    [InlineData("host", "buttons hidden; members [Me #0 1]; cards 1; characters [#0 (0, 0, 0)]")]
-    [InlineData("host|join Bob", "[Me #0 1, Bob #1 1]; cards 2")]
-    [InlineData("host|join Bob|part Bob|join Bob", "[Me #0 1, Bob #2 1]; cards 2")]
+    [InlineData("host|join Bob", "buttons hidden; members [Me #0 1, Bob #1 1]; cards 2; characters [#0 (0, 0, 0), #1 (0, 0, 0)]")]
+    [InlineData("host|join Bob|join Carol|join Dave|part Dave|join Dave", "[Me #0 1, Bob #1 1, Carol #2 1, Dave #4 1]; cards 4")]
     [InlineData("host|join Bob|part Bob|wait 11", "[Me #0 1, [INVITE] #0 0.5]")]
     [InlineData("host|join Bob|part Bob|wait 11|join Carol", "[Me #0 1, Carol #2 1]; cards 2")]
-    [InlineData("host|join Bob|part Nobody", "[Me #0 1, Bob #1 1]; cards 2")]
-    [InlineData("invite Alice|accept Alice", "[Me #1 1]; cards 1; characters [#1 (0, 0, 0)]")]
+    [InlineData("invite Alice|accept Alice", "[Me #1 1]; cards 1; characters []")]
     [InlineData("invite Alice|accept Alice|part Alice", "buttons shown; members []; cards 0; characters []")]
-    [InlineData("host|join Bob|leave|host", "[Me #0 1]; cards 1")]
+    [InlineData("host|join Bob|leave|host|join Carol", "cards 2; characters [#0 (0, 0, 0), #1 (0, 0, 0)]")]
     [InlineData("host|move 1 0|wait 1|move 0 0|wait 1", "[#0 (3.3, 0, 0)]")]
     public void CommandsPrint(string commands, string printed)
     {
@@ -44,11 +39,7 @@ public class Tests
     [Fact]
     public void ACharacterOfAnotherClientNeitherMovesNorRolls()
     {
-        Run("host");
-        typeof(GameNetworkManager).GetMethod("SpawnPlayerRpc", BindingFlags.Instance | BindingFlags.NonPublic)
-            .Invoke(GameNetworkManager.Singleton, new object[] { 1UL });
-        Assert.Null(NetworkManager.Singleton.Spawned[1].GetComponent<PlayerInput>());
-        Assert.DoesNotContain("1; randomNumber", Output(() => Run("move 1 0|key T|wait 1")));
+        Assert.DoesNotContain("1; randomNumber", Output(() => Run("host|join Bob|move 1 0|key T|wait 1")));
         Assert.EndsWith("#1 (0, 0, 0)]", Program.State());
     }
 

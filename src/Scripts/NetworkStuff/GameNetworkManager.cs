@@ -44,6 +44,7 @@ public class GameNetworkManager : MonoBehaviour
             return;
         }
 
+        NetworkManager.Singleton.OnClientConnectedCallback += SpawnPlayerRpc;
         NetworkManager.Singleton.StartHost();
 
         //create steam lobby
@@ -77,7 +78,10 @@ public class GameNetworkManager : MonoBehaviour
         playerData.Clear();
         buttonCanvas.alpha = 1;
         if (NetworkManager.Singleton)
+        {
+            NetworkManager.Singleton.OnClientConnectedCallback -= SpawnPlayerRpc;
             NetworkManager.Singleton.Shutdown(true);
+        }
     }
 
     private void Awake()
@@ -149,7 +153,6 @@ public class GameNetworkManager : MonoBehaviour
         if (NetworkManager.Singleton.LogLevel == Unity.Netcode.LogLevel.Developer)
             Debug.Log($"[UNET] Client {clientId} Connected", this);
         CurrentLobby.Value.SetMemberData("clientId", clientId.ToString());
-        SpawnPlayerRpc(clientId);
     }
 
     private void OnClientDisconnected(ulong clientId)
@@ -170,7 +173,7 @@ public class GameNetworkManager : MonoBehaviour
     [ServerRpc]
     void SpawnPlayerRpc(ulong clientId)
     {
-        GameObject playerObject = Instantiate(Characters.playerObjects[clientId],Vector3.zero,Quaternion.identity);
+        GameObject playerObject = Instantiate(Characters.playerObjects[clientId % (ulong)Characters.playerObjects.Length],Vector3.zero,Quaternion.identity);
         playerObject.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
     }
 

@@ -46,7 +46,7 @@ public class PlayerNetworkData
         var avatar = await SteamFriends.GetLargeAvatarAsync(steamId);
         if (avatar.HasValue)
         {
-            steamAvatar = new Texture2D((int)avatar.Value.Width, (int)avatar.Value.Height);
+            steamAvatar = new Texture2D((int)avatar.Value.Width, (int)avatar.Value.Height, TextureFormat.RGBA32, false);
             steamAvatar.LoadRawTextureData(avatar.Value.Data);
             steamAvatar.Apply();
         }
