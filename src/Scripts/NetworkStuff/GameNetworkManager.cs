@@ -228,9 +228,9 @@ public class GameNetworkManager : MonoBehaviour
             Debug.Log("[Steam] Game Joined", this);
     }
 
-    private void OnLobbyInvite(Friend _friendSteamId, Lobby _lobby)
+    private void OnLobbyInvite(Friend _friend, Lobby _lobby)
     {
-        Debug.Log("You got an invite from " + _friendSteamId.Name, this);
+        Debug.Log("You got an invite from " + _friend.Name, this);
     }
 
     private async void OnGameLobbyJoinRequested(Lobby _lobby, SteamId _friendSteamId)
